@@ -1,6 +1,7 @@
 using System;
 using System.Net;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Threading;
 
 namespace DordeTec
@@ -147,9 +148,9 @@ namespace DordeTec
         }
 
         /// <summary>
-        /// Escapes only backslash and quote, which is enough for the fixed error codes and most
-        /// exception messages.
+        /// Escapes backslash, quote and control characters such as the line breaks of an exception
+        /// message, so any error string stays a valid JSON string.
         /// </summary>
-        static string Escape(string s) { return (s ?? "").Replace("\\", "\\\\").Replace("\"", "\\\""); }
+        static string Escape(string s) { return Regex.Replace((s ?? "").Replace("\\", "\\\\").Replace("\"", "\\\""), @"[\u0000-\u001f]", m => "\\u" + ((int)m.Value[0]).ToString("x4")); }
     }
 }

@@ -4,6 +4,7 @@ using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Reflection;
+using System.Text.Json;
 using System.Text.RegularExpressions;
 using System.Runtime.Versioning;
 using System.Threading;
@@ -117,7 +118,14 @@ namespace DordeTec.Tests
 
             var requestCapture = Bridge.RequestCapture;
             Bridge.RequestCapture = null;
-            try { Assert.Equal("{\"ok\":false,\"err\":\"no_handler\"}", Body(Send(HttpMethod.Post, "/recapture"))); }
+            try
+            {
+                Assert.Equal("{\"ok\":false,\"err\":\"no_handler\"}", Body(Send(HttpMethod.Post, "/recapture")));
+                // An export's exception message may span lines.
+                Bridge.RequestCapture = () => "Export failed:\r\n\t\"C:\\cap\"";
+                var reply = JsonDocument.Parse(Body(Send(HttpMethod.Post, "/recapture"))).RootElement;
+                Assert.Equal("Export failed:\r\n\t\"C:\\cap\"", reply.GetProperty("err").GetString());
+            }
             finally { Bridge.RequestCapture = requestCapture; }
 
             // Nothing runs the main thread here.
