@@ -71,7 +71,7 @@ namespace DordeTec
                             t.Start();
                             // Changing the style needs an open transaction; the group around it is
                             // what gets rolled back later.
-                            view.DisplayStyle = DisplayStyle.ShadingWithEdges;
+                            view.DisplayStyle = ExportStyle;
                             t.Commit();
                         }
                     }
